@@ -52,6 +52,23 @@ namespace DIGA録画予約アプリ
             Background = 4,
         }
 
+        /// <summary>
+        /// Priorities of the recorder's control commands, passed as the priority of a Job.
+        /// </summary>
+        public static class EpgcCommand
+        {
+            public const int Power = (int)JobType.Normal << 12;
+        }
+
+        /// <summary>
+        /// Priorities of the title list commands. GetRecord queues one job for each page, so it is
+        /// not a Normal job, which would replace every queued job of its name.
+        /// </summary>
+        public static class DmsUpnpCommand
+        {
+            public const int PlaybackControl_GetRecord = (int)JobType.Idle << 12;
+        }
+
         #endregion
 
         #region DigaClass

@@ -3,11 +3,13 @@
 set -eu
 cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj -nologo -v quiet
-runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+summary=$(mktemp)
 set +e
-xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow | tee /tmp/xunit-summary.txt
+xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow | tee "$summary"
 rc=${PIPESTATUS[0]}
 set -e
-grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' /tmp/xunit-summary.txt \
+grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' "$summary" \
   | awk -F'[:,] *' '{ printf "%d passed, %d failed, %d skipped\n", $2 - $4 - $6 - $8, $4 + $6, $8 }'
 exit "$rc"

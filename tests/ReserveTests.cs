@@ -23,6 +23,14 @@ namespace Tests
             bench.Recorder.Reserves.Add(new Recorder.Reserve() { Title = title, Start = start, End = start.AddHours(hours), Station = station, Mode = mode });
         }
 
+        private static void Fill(Bench bench)
+        {
+            Add(bench, "ドラマ", 16, 1, "地デジ 041", "SP");
+            Add(bench, "特集", 17, 1, "BS 101", "DR");
+            Add(bench, "映画", 18, 2, "BS 141", "DR");
+            bench.Run("GetReserve", null);
+        }
+
         [Fact]
         public void Reserve_AddsOnRecorderInStartOrderWithDetails()
         {
@@ -76,10 +84,7 @@ namespace Tests
         {
             using (var bench = new Bench())
             {
-                Add(bench, "ドラマ", 16, 1, "地デジ 041", "SP");
-                Add(bench, "特集", 17, 1, "BS 101", "DR");
-                Add(bench, "映画", 18, 2, "BS 141", "DR");
-                bench.Run("GetReserve", null);
+                Fill(bench);
 
                 var data = bench.Diga.ReserveList[1];
                 data.End = data.End.AddMinutes(30);
@@ -106,10 +111,7 @@ namespace Tests
         {
             using (var bench = new Bench())
             {
-                Add(bench, "ドラマ", 16, 1, "地デジ 041", "SP");
-                Add(bench, "特集", 17, 1, "BS 101", "DR");
-                Add(bench, "映画", 18, 2, "BS 141", "DR");
-                bench.Run("GetReserve", null);
+                Fill(bench);
 
                 var view = Make(bench, "中継", 19, 1, "NHK総合", "DR");
                 view.IsView = true;

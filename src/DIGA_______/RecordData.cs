@@ -24,11 +24,6 @@ namespace DIGA録画予約アプリ
         public const string DateFormat = "yyyy/MM/dd HH:mm";
 
         /// <summary>
-        /// Titles on one page of the recorder's title list.
-        /// </summary>
-        public const int PageSize = 20;
-
-        /// <summary>
         /// The title's place in the recorder's list, from 1.
         /// </summary>
         public int No { get; set; }

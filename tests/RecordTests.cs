@@ -14,7 +14,7 @@ namespace Tests
     public class RecordTests
     {
         [Fact]
-        public void Batch_Run_SavesEveryTitleAndKeepsExistingFile()
+        public void Batch_Run_SavesEveryTitleAndOverwritesOnlyWhenAsked()
         {
             using (var bench = new Bench(45))
             {
@@ -34,6 +34,8 @@ namespace Tests
                 bench.Recorder.Titles.RemoveAt(0);
                 new BatchClass(new[] { "/diga", "DMR-BWT500", "/path", file }).Run();
                 Assert.Equal(46, File.ReadAllLines(file).Length);
+                new BatchClass(new[] { "/diga", "DMR-BWT500", "/path", file, "/overwrite", "true" }).Run();
+                Assert.Equal(45, File.ReadAllLines(file).Length);
             }
         }
 

@@ -106,7 +106,7 @@ namespace DIGA録画予約アプリ
                 records.Add(new RecordData()
                 {
                     No = int.Parse(match.Groups["no"].Value),
-                    Date = DateTime.ParseExact(match.Groups["date"].Value, DateFormat, CultureInfo.InvariantCulture),
+                    Date = GetDate(match.Groups["date"].Value),
                     Station = HttpUtility.HtmlDecode(match.Groups["station"].Value),
                     Title = HttpUtility.HtmlDecode(match.Groups["title"].Value),
                     Length = match.Groups["length"].Value,
@@ -164,6 +164,14 @@ namespace DIGA録画予約アプリ
                 if (data.No > this.No) data.No--;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Reads a date as the recorder's pages write it.
+        /// </summary>
+        internal static DateTime GetDate(string text)
+        {
+            return DateTime.ParseExact(text, DateFormat, CultureInfo.InvariantCulture);
         }
 
         private static bool Send(DigaClass diga, string path, string data)

@@ -65,19 +65,14 @@ namespace DIGA録画予約アプリ
                 reserves.Add(new ReserveData()
                 {
                     Index = int.Parse(match.Groups["no"].Value),
-                    Start = GetDate(match.Groups["start"].Value),
-                    End = GetDate(match.Groups["end"].Value),
+                    Start = RecordData.GetDate(match.Groups["start"].Value),
+                    End = RecordData.GetDate(match.Groups["end"].Value),
                     Station = diga.GetStation(HttpUtility.HtmlDecode(match.Groups["station"].Value)),
                     Title = HttpUtility.HtmlDecode(match.Groups["title"].Value),
                     Mode = diga.GetMode(HttpUtility.HtmlDecode(match.Groups["mode"].Value)),
                 });
             }
             return reserves;
-        }
-
-        private static DateTime GetDate(string text)
-        {
-            return DateTime.ParseExact(text, RecordData.DateFormat, CultureInfo.InvariantCulture);
         }
 
         #endregion
@@ -93,8 +88,8 @@ namespace DIGA録画予約アプリ
             if (!dict.ContainsKey("active")) return;
 
             this.Title = HttpUtility.HtmlDecode(dict["title"]);
-            this.Start = GetDate(dict["start"]);
-            this.End = GetDate(dict["end"]);
+            this.Start = RecordData.GetDate(dict["start"]);
+            this.End = RecordData.GetDate(dict["end"]);
             this.Station = diga.GetStation(HttpUtility.HtmlDecode(dict["station"]));
             this.Mode = diga.GetMode(HttpUtility.HtmlDecode(dict["mode"]));
             this.IsActive = dict["active"] == "1";

@@ -48,6 +48,14 @@ namespace Tests
                 Assert.Equal("HX", list[1].Mode.Name);
                 Assert.Equal(new TimeSpan(2, 0, 0), list[1].Span);
                 Assert.True(list.TrueForAll((r) => r.IsActive && !r.IsExpire));
+
+                bench.Run("Reserve", Make(bench, "映画（字幕）", 20, 3, "BS日テレ", "DR"));
+                Assert.Equal(new[] { "ニュース & 天気", "映画（字幕）" }, bench.Recorder.Reserves.ConvertAll((r) => r.Title));
+                Assert.Equal(new DateTime(2026, 12, 21, 0, 0, 0), bench.Recorder.Reserves[1].End);
+                Assert.Equal("DR", bench.Recorder.Reserves[1].Mode);
+                Assert.Equal(string.Empty, bench.Diga.Status.Error);
+                Assert.Equal(new[] { "ニュース & 天気", "映画（字幕）" }, bench.Diga.ReserveList.ConvertAll((r) => r.Title));
+                Assert.Equal("DR", bench.Diga.ReserveList[1].Mode.Name);
             }
         }
 
@@ -120,14 +128,15 @@ namespace Tests
                 Assert.Equal(new[] { view }, bench.Diga.ViewList);
                 Assert.DoesNotContain(view, bench.Diga.ReserveList);
 
-                var listed = bench.Diga.ReserveList[0];
+                // New objects equal to listed reservations reach the recorder's entries.
+                var listed = Make(bench, "ドラマ", 16, 1, "日本テレビ", "SP");
                 listed.IsView = true;
                 bench.Run("Reserve", listed);
                 Assert.Equal(new[] { "特集", "映画" }, bench.Recorder.Reserves.ConvertAll((r) => r.Title));
                 Assert.Equal(new[] { listed, view }, bench.Diga.ViewList);
                 Assert.DoesNotContain(listed, bench.Diga.ReserveList);
 
-                listed = bench.Diga.ReserveList[0];
+                listed = Make(bench, "特集", 17, 1, "NHK BS", "DR");
                 listed.IsView = listed.IsUnchange = true;
                 bench.Run("Reserve", listed);
                 Assert.Equal(2, bench.Recorder.Reserves.Count);

@@ -161,7 +161,7 @@ namespace DIGA録画予約アプリ
             var dict = new Dictionary<string, string>()
             {
                 { "cmd", command },
-                { "no", this.Index.ToString() },
+                { "no", (diga.ReserveList.Find((r) => r.Equals(this)) ?? this).Index.ToString() },
                 { "title", HttpUtility.UrlEncode(this.Title, encoding) },
                 { "start", HttpUtility.UrlEncode(this.Start.ToString(RecordData.DateFormat, CultureInfo.InvariantCulture), encoding) },
                 { "end", HttpUtility.UrlEncode(this.End.ToString(RecordData.DateFormat, CultureInfo.InvariantCulture), encoding) },

@@ -103,7 +103,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Command_RecorderRefuses_SetsErrorAndClearsQueue()
+        public void Command_RecorderRefusesOrUnreachable_SetsErrorAndClearsQueue()
         {
             using (var bench = new Bench())
             {
@@ -112,6 +112,12 @@ namespace Tests
                 bench.Wait();
                 Assert.Equal("この操作はできません。", bench.Diga.Status.Error);
                 Assert.Equal(0, bench.Recorder.OffTimer);
+
+                bench.Recorder.Dispose();
+                bench.Diga.PushJob(new DigaClass.Job("Power", (object)true));
+                bench.Diga.PushJob(new DigaClass.Job("Off", (object)30));
+                bench.Wait();
+                Assert.True(bench.Diga.Status.IsError);
             }
         }
 

@@ -578,8 +578,11 @@ namespace DIGA録画予約アプリ
                 e = new RunWorkerCompletedEventArgs(null, new Exception(Status.Error), true);
                 ClearJob();
             }
-            else if (Status.IsError)
+            else if (Status.IsError || e.Error != null)
             {
+                // A job that threw is never removed from the queue by DoWork, so its error is kept
+                // in Status and the queue dropped, or the same job would be started again.
+                if (e.Error != null) Status.Error = e.Error.Message;
                 ClearJob();
             }
             else

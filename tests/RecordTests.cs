@@ -103,6 +103,10 @@ namespace Tests
                 bench.Run("SetRecord", records[3]);
                 Assert.Equal("変更に失敗しました。", records[3].Status);
                 Assert.Equal(4, bench.Recorder.Titles.Count);
+
+                // A detail form is posted back with its ticked checkboxes and without the others.
+                var form = "<input type=\"checkbox\" name=\"a\" value=\"1\" checked><input type=\"checkbox\" name=\"b\" value=\"2\">";
+                Assert.Equal("a=1&title=x", DigaClass.GetPostData(form, "title", "x"));
             }
         }
 

@@ -999,12 +999,12 @@ namespace DIGA録画予約アプリ
             var dict = new Dictionary<string, string>();
             // Attributes must appear in the order type, name, value within one tag; other orders
             // are not picked up. A checkbox counts only when the rest of its tag contains
-            // "selected". Inputs without a name are dropped, and a repeated name keeps the last
+            // "checked". Inputs without a name are dropped, and a repeated name keeps the last
             // value.
             foreach (Match match in Regex.Matches(html, "<input.*?type=\"(?<type>.*?)\".*?name=\"(?<name>.*?)\".*?value=\"(?<value>.*?)\"(?<selected>.*?)>"))
             {
                 if (!string.IsNullOrEmpty(match.Groups["name"].Value) &&
-                    (!string.Equals(match.Groups["type"].Value, "checkbox") || match.Groups["selected"].Value.Contains("selected")))
+                    (!string.Equals(match.Groups["type"].Value, "checkbox") || match.Groups["selected"].Value.Contains("checked")))
                 {
                     dict[match.Groups["name"].Value] = match.Groups["value"].Value;
                 }

@@ -465,10 +465,15 @@ namespace DIGA録画予約アプリ
 
     #region Serialize/DeSerialize
 
+    /// <summary>
+    /// Built once: a serializer made with extra types is not cached, and each new one would
+    /// generate another assembly.
+    /// </summary>
+    private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(DiscData), new Type[] { typeof(RecordData) });
+
     public static void Serialize(string file, DiscData disc)
     {
-      var types = new Type[] { typeof(RecordData) };
-      var xs = new XmlSerializer(typeof(DiscData), types);
+      var xs = Serializer;
       // Overwrites the file, written as UTF-8 without a byte order mark.
       using (StreamWriter sw = new StreamWriter(file, false, new System.Text.UTF8Encoding(false)))
       {
@@ -478,8 +483,7 @@ namespace DIGA録画予約アプリ
 
     public static DiscData Deserialize(string file)
     {
-      var types = new Type[] { typeof(RecordData) };
-      var xs = new XmlSerializer(typeof(DiscData), types);
+      var xs = Serializer;
       using (StreamReader streamReader = new StreamReader(file, new System.Text.UTF8Encoding(false)))
       {
         var disc = xs.Deserialize(streamReader) as DiscData;

@@ -452,7 +452,7 @@ namespace DIGA録画予約アプリ
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return (this.Title == null) ? 0 : this.Title.GetHashCode();
     }
 
     public override string ToString()

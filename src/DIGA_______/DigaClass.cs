@@ -94,7 +94,7 @@ namespace DIGA録画予約アプリ
 
         public List<RecordData> RecordList = new List<RecordData>();
         public List<ReserveData> ReserveList = new List<ReserveData>();
-        public List<ReserveData> reserveList = new List<ReserveData>();
+        public List<ReserveData> SentList = new List<ReserveData>();
         public List<ReserveData> ViewList = new List<ReserveData>();
 
         public string Name { get { return Setting.Name; } }
@@ -449,9 +449,9 @@ namespace DIGA録画予約アプリ
                     {
                         var data = job.Arg as ReserveData;
                         this.Worker.ReportProgress(-1, string.Format("{0}予約を設定中です。", data.IsView ? "試聴" : "録画"));
-                        // Every reservation sent is kept in reserveList, which GetReserves hands
+                        // Every reservation sent is kept in SentList, which GetReserves hands
                         // to each parsed entry's Update.
-                        reserveList.Add(data);
+                        SentList.Add(data);
                         if ((e.Result = this.SetReserve(data, job.Index)) == null) Status.Error = "予約の設定に失敗しました。";
                         break;
                     }
@@ -720,7 +720,7 @@ namespace DIGA録画予約アプリ
                 // A listed reservation that has not expired keeps the object already in
                 // ReserveList, refreshed from the new data. A new or expired one gets a GetReserve
                 // detail job, each queued one Index step after the previous.
-                data.Update(reserveList);
+                data.Update(SentList);
                 var index = this.ReserveList.IndexOf(data);
                 if (index != -1 && !data.IsExpire)
                 {

@@ -640,8 +640,8 @@ namespace DIGA録画予約アプリ
                 // RecordList must already hold at least 20 entries (Insert throws otherwise).
                 // Pages arrive last-first, so each newly read page lands ahead of the ones read
                 // before it and the list ends in page order.
-                var half = (page <= 1) ? i : (i + 20);
-                this.RecordList.Insert(half, records[i]);
+                var position = (page <= 1) ? i : (i + 20);
+                this.RecordList.Insert(position, records[i]);
             }
             return records;
         }
@@ -1001,10 +1001,10 @@ namespace DIGA録画予約アプリ
             // are not picked up. A checkbox counts only when the rest of its tag contains
             // "checked". Inputs without a name are dropped, and a repeated name keeps the last
             // value.
-            foreach (Match match in Regex.Matches(html, "<input.*?type=\"(?<type>.*?)\".*?name=\"(?<name>.*?)\".*?value=\"(?<value>.*?)\"(?<selected>.*?)>"))
+            foreach (Match match in Regex.Matches(html, "<input.*?type=\"(?<type>.*?)\".*?name=\"(?<name>.*?)\".*?value=\"(?<value>.*?)\"(?<checked>.*?)>"))
             {
                 if (!string.IsNullOrEmpty(match.Groups["name"].Value) &&
-                    (!string.Equals(match.Groups["type"].Value, "checkbox") || match.Groups["selected"].Value.Contains("checked")))
+                    (!string.Equals(match.Groups["type"].Value, "checkbox") || match.Groups["checked"].Value.Contains("checked")))
                 {
                     dict[match.Groups["name"].Value] = match.Groups["value"].Value;
                 }

@@ -429,9 +429,9 @@ namespace DIGA録画予約アプリ
       this.Count = this.Records.Count;
       result = this.Count.CompareTo(target.Count = target.Records.Count);
       if (result != 0) { return result; }
-      for (int log = 0; log < this.Records.Count && log < target.Records.Count; log++)
+      for (int i = 0; i < this.Records.Count && i < target.Records.Count; i++)
       {
-        result = this.Records[log].CompareTo(target.Records[log]);
+        result = this.Records[i].CompareTo(target.Records[i]);
         if (result != 0) { return result; }
       }
       result = this.FilePath.CompareTo(target.FilePath);

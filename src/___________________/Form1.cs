@@ -98,7 +98,7 @@ namespace ディスク情報ファイルのデータ修正パッチ
 
         void Patch(string[] files)
         {
-            int c = 0;
+            int failed = 0;
 
             for (int i = 0; i < files.Length; i++)
             {
@@ -116,11 +116,10 @@ namespace ディスク情報ファイルのデータ修正パッチ
                 // so files are patched one at a time in list order. Patch(file) catches every
                 // exception, so .Result only yields true or false.
                 if (!Task.Run(() => this.Patch(file)).Result)
-                    c++;
+                    failed++;
             }
 
-            // c counts failures, so successes are the total minus c.
-            this.label.Text = string.Format("・完了しました。(成功：{0:#,0} / 失敗：{1:#,0})", files.Length - c, c);
+            this.label.Text = string.Format("・完了しました。(成功：{0:#,0} / 失敗：{1:#,0})", files.Length - failed, failed);
         }
 
         bool Patch(string file)

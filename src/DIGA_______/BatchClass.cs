@@ -368,7 +368,7 @@ namespace DIGA録画予約アプリ
                 // used. Without Setting.xml the list is empty and null is returned.
                 if (string.Equals(data.Name, this.DigaName))
                 {
-                    var diga = new DigaClass((MainForm)null, data);
+                    var diga = new DigaClass(null, data);
                     diga.Worker.ProgressChanged += this.Worker_ProgressChanged;
                     diga.Worker.RunWorkerCompleted += this.Worker_RunWorkerCompleted;
 

@@ -133,8 +133,7 @@ namespace DIGA録画予約アプリ
                 {
                     // Each reservation's length is scaled by Mode.GetSpan between the current mode
                     // and its own mode before summing.
-                    var dspan = Status.Mode.GetSpan(data.Span, data.Mode);
-                    span += dspan;
+                    span += Status.Mode.GetSpan(data.Span, data.Mode);
                 }
                 return span;
             }
@@ -663,7 +662,7 @@ namespace DIGA録画予約アプリ
                 {
                     data.Status = (data.Change(this)) ? "変更に成功しました。" : "変更に失敗しました。";
                 }
-                var index = (int)(((double)i) * 100 / records.Count);
+                var index = i * 100 / records.Count;
                 worker.ReportProgress(index, data);
             }
         }
@@ -987,8 +986,7 @@ namespace DIGA録画予約アプリ
             foreach (KeyValuePair<string, string> pair in dict)
             {
                 // Pairs are joined with '&' as they stand; no encoding is applied here.
-                var data = string.Format("{0}={1}", pair.Key, pair.Value);
-                list.Add(data);
+                list.Add(string.Format("{0}={1}", pair.Key, pair.Value));
             }
 
             return string.Join("&", list.ToArray());
@@ -1331,8 +1329,7 @@ namespace DIGA録画予約アプリ
 
             public Drive Clone(int index)
             {
-                var drive = new Drive() { Index = index, Value = Value, Type = Type, Default = Default };
-                return drive;
+                return new Drive() { Index = index, Value = Value, Type = Type, Default = Default };
             }
 
             public object[] GetObjects()
@@ -1417,8 +1414,7 @@ namespace DIGA録画予約アプリ
 
             public Mode Clone(int index)
             {
-                var mode = new Mode() { Index = index, Name = this.Name, Value = this.Value, Rate = this.Rate, Type = this.Type, Default = this.Default };
-                return mode;
+                return new Mode() { Index = index, Name = this.Name, Value = this.Value, Rate = this.Rate, Type = this.Type, Default = this.Default };
             }
 
             public object[] GetObjects()
@@ -1445,8 +1441,7 @@ namespace DIGA録画予約アプリ
                 // The span is scaled by source rate over target rate: with Direct modes of Rate 1
                 // and Rate 2, 2:00 becomes 1:00. HiVision and Standard rates are first multiplied
                 // by their fixed factors.
-                var result = new TimeSpan((long)((remain.Ticks * sourceBitRate) / targetBitRate));
-                return result;
+                return new TimeSpan((long)((remain.Ticks * sourceBitRate) / targetBitRate));
             }
 
             public static string GetSpanText(TimeSpan span)

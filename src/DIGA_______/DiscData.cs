@@ -355,8 +355,8 @@ namespace DIGA録画予約アプリ
         var scaleHeight = (int)(image.Height * scale);
 
         // 追加X,Y座標の算出
-        var x = (int)((smallImage.Width - scaleWidth) / 2);
-        var y = (int)((smallImage.Height - scaleHeight) / 2);
+        var x = (smallImage.Width - scaleWidth) / 2;
+        var y = (smallImage.Height - scaleHeight) / 2;
 
         using (Graphics g = Graphics.FromImage(smallImage))
         {
@@ -473,20 +473,18 @@ namespace DIGA録画予約アプリ
 
     public static void Serialize(string file, DiscData disc)
     {
-      var xs = Serializer;
       // Overwrites the file, written as UTF-8 without a byte order mark.
       using (StreamWriter sw = new StreamWriter(file, false, new System.Text.UTF8Encoding(false)))
       {
-        xs.Serialize(sw, disc);
+        Serializer.Serialize(sw, disc);
       }
     }
 
     public static DiscData Deserialize(string file)
     {
-      var xs = Serializer;
       using (StreamReader streamReader = new StreamReader(file, new System.Text.UTF8Encoding(false)))
       {
-        var disc = xs.Deserialize(streamReader) as DiscData;
+        var disc = Serializer.Deserialize(streamReader) as DiscData;
         disc.FilePath = file;
         return disc;
       }

@@ -105,7 +105,7 @@ namespace ディスク情報ファイルのデータ修正パッチ
                 // The 1-based index makes the last file reach exactly 100. For example, 3 files
                 // give 33, 66, 100. With no files the loop never runs, so nothing is divided by
                 // zero.
-                int pg = (int)(((double)(i + 1) * 100) / files.Length);
+                int pg = (i + 1) * 100 / files.Length;
                 this.progressBar.Value = pg;
 
                 var file = files[i];

@@ -1205,7 +1205,6 @@ namespace DIGA録画予約アプリ
                 this.Sub = 0;
                 this.Branch = 0;
                 this.Code = 0;
-                this.Branch = 0;
             }
 
             public Station(int index, string name, Channel channel, int value, int sub, int branch)
